@@ -44,3 +44,13 @@ internal sealed record ScorerLadder(
     [property: JsonPropertyName("ladder_type")] int? LadderType,
     [property: JsonPropertyName("raw_metadata")] IReadOnlyDictionary<string, object?>? RawMetadata,
     [property: JsonPropertyName("memberships")] IReadOnlyList<LadderMembership> Memberships);
+
+/// <summary>
+/// Every ladder with the calendar rows its memberships name, read in one pass. Generation is the
+/// time of the read; the hash covers ladders and calendars only.
+/// </summary>
+internal sealed record LadderSnapshot(
+    [property: JsonPropertyName("ladders")] IReadOnlyList<ScorerLadder> Ladders,
+    [property: JsonPropertyName("calendars")] IReadOnlyList<LadderCalendar> Calendars,
+    [property: JsonPropertyName("content_hash")] string ContentHash,
+    [property: JsonPropertyName("generation")] string Generation);

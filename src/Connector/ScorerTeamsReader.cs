@@ -80,7 +80,7 @@ internal sealed class ScorerTeamsReader
             : null;
     }
 
-    public async Task<object> BuildPackageAsync(TeamsEventRef source, CancellationToken ct)
+    public async Task<Dictionary<string, object?>> BuildPackageAsync(TeamsEventRef source, CancellationToken ct)
     {
         await using var conn = new SqlConnection(_state.SqlConnectionString);
         await conn.OpenAsync(ct);
@@ -197,7 +197,7 @@ internal sealed class ScorerTeamsReader
             missing_or_invalid_team_or_player_number_count = teams.Sum(t => t.Roster.Count(p => p.Number <= 0)),
             match_rooms_without_orientation_count = matchSheet.Count(x => string.IsNullOrWhiteSpace(x.Lead1))
         };
-        return new Dictionary<string, object>
+        return new Dictionary<string, object?>
         {
             ["schema_version"] = "teams-v1",
             ["domain"] = "teams",

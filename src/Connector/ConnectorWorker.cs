@@ -82,12 +82,14 @@ internal sealed class ConnectorWorker : BackgroundService
                         await _cloud.CompleteCommandAsync(id, true, null, result, stoppingToken);
                         _state.LastSync = DateTimeOffset.UtcNow;
                         _state.LastError = null;
+                        _state.Save();
                     }
                     catch (Exception ex)
                     {
                         // A failed command is reported and the loop goes on; it does not reach the
                         // 30 second back-off below.
                         _state.LastError = ex.Message;
+                        _state.Save();
                         await _cloud.CompleteCommandAsync(id, false, ex.Message, null, stoppingToken);
                     }
                 }
@@ -97,6 +99,7 @@ internal sealed class ConnectorWorker : BackgroundService
             {
                 _log.LogError(ex, "connector loop");
                 _state.LastError = ex.Message;
+                _state.Save();
                 // Backs off after a loop-level failure such as an unreachable cloud, so errors are
                 // not retried in a tight loop.
                 await Task.Delay(TimeSpan.FromSeconds(30), stoppingToken);
@@ -168,10 +171,12 @@ internal sealed class ConnectorWorker : BackgroundService
                 await _cloud.CompleteCommandAsync(id, true, null, last, ct);
                 _state.LastSync = DateTimeOffset.UtcNow;
                 _state.LastError = null;
+                _state.Save();
             }
             catch (Exception ex)
             {
                 _state.LastError = ex.Message;
+                _state.Save();
                 await _cloud.CompleteCommandAsync(id, false, ex.Message, null, ct);
                 throw;
             }

@@ -126,7 +126,7 @@ ORDER BY c.CalDate {dir}, c.EventID {dir}, c.CalendarID {dir}, pd.Section {dir}"
     }
 
     /// Build one session's result package.
-    public async Task<object> BuildPackageAsync(SessionRef session, CancellationToken ct)
+    public async Task<Dictionary<string, object?>> BuildPackageAsync(SessionRef session, CancellationToken ct)
     {
         await using var conn = new SqlConnection(_state.SqlConnectionString);
         await conn.OpenAsync(ct);
