@@ -77,7 +77,6 @@ public sealed class TdsServer : IAsyncDisposable
         _stop.Cancel();
         _listener?.Stop();
         await _accepting;
-        _stop.Dispose();
     }
 }
 
