@@ -238,7 +238,8 @@ FROM PairXMLResult WHERE EventID=@e AND CalendarID=@c AND Section=@sid", conn);
                 string contract = r.IsDBNull(4) ? "" : Convert.ToString(r.GetValue(4))?.Trim() ?? "";
                 string leadRaw = r.IsDBNull(5) ? "" : Convert.ToString(r.GetValue(5))?.Trim() ?? "";
                 string resultRaw = r.IsDBNull(6) ? "" : Convert.ToString(r.GetValue(6))?.Trim() ?? "";
-                tr.ContractRaw = contract.Replace(" ", "", StringComparison.Ordinal);
+                // Spaces go from real contracts only, so a "Not Played" contract is still recognised.
+                tr.ContractRaw = IsNotPlayedText(contract) ? contract : contract.Replace(" ", "", StringComparison.Ordinal);
                 tr.LeadRaw = leadRaw;
                 tr.ResultRaw = resultRaw;
             }
