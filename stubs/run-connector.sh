@@ -15,6 +15,6 @@ sleep 2
 cat <<INFO
 == Configure SQL: server 127.0.0.1,$SQL_PORT  database Scorer  user sa  password any
 == Online service URL: $CLOUD_URL   Link Club setup code: $SETUP_CODE
-== Queue a command: curl -d '{"command_type":"SyncMembers"}' $CLOUD_URL/stub/commands ; see it: curl $CLOUD_URL/stub/state
+== Queue a command: curl -H 'Content-Type: application/json' -d '{"command_type":"SyncMembers"}' $CLOUD_URL/stub/commands ; see it: curl $CLOUD_URL/stub/state
 INFO
 dotnet src/Connector/bin/Debug/net10.0/CydaTra.Connector.dll
