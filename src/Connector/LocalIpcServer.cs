@@ -79,7 +79,7 @@ internal sealed class LocalIpcServer
                     },
                     ("POST", "/enroll") => await EnrollAsync(doc.RootElement, ct),
                     ("POST", "/config") => Configure(doc.RootElement),
-                    ("POST", "/test-sql") => await _scorer.TestConnectionAsync(ct) ? new { ok = true } : null,
+                    ("POST", "/test-sql") => new { ok = await _scorer.TestConnectionAsync(ct) },
                     ("POST", "/sync") => await _services.GetRequiredService<ConnectorWorker>().RequestServerSyncAsync(ct),
                     _ => null
                 };
