@@ -7,16 +7,16 @@ namespace CydaTra.Connector;
 /// null, while EventName is expected.
 /// </summary>
 internal sealed record TeamsEventRef(
-    [property: JsonPropertyName("event_id")] int EventId,
-    [property: JsonPropertyName("calendar_id")] int CalendarId,
-    [property: JsonPropertyName("date")] DateTime? Date,
-    [property: JsonPropertyName("event_name")] string EventName,
-    [property: JsonPropertyName("division")] string? Division
+    int EventId,
+    int CalendarId,
+    DateTime? Date,
+    string EventName,
+    string? Division
 )
 {
-    public int EventId { get; init; } = EventId;
-    public int CalendarId { get; init; } = CalendarId;
-    public DateTime? Date { get; init; } = Date;
-    public string EventName { get; init; } = EventName;
-    public string? Division { get; init; } = Division;
+    [JsonPropertyName("event_id")] public int EventId { get; init; } = EventId;
+    [JsonPropertyName("calendar_id")] public int CalendarId { get; init; } = CalendarId;
+    [JsonPropertyName("date")] public DateTime? Date { get; init; } = Date;
+    [JsonPropertyName("event_name")] public string EventName { get; init; } = EventName;
+    [JsonPropertyName("division")] public string? Division { get; init; } = Division;
 }

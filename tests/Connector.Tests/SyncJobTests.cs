@@ -85,6 +85,9 @@ public sealed class SyncJobTests
         Assert.Equal($"clubscorer~teams~{rig.State.ClubSourceNamespace}~Scorer~21", teams.Name);
         var incremental = await rig.RunAsync("SyncTeamsEvents");
         Assert.Equal((0, 1), (incremental.GetProperty("uploaded").GetInt32(), incremental.GetProperty("skipped").GetInt32()));
+        // An event reference in the service's snake_case payload keeps its ids and name.
+        var payloadRef = System.Text.Json.JsonSerializer.Deserialize<TeamsEventRef>("""{"event_id":21,"calendar_id":7,"event_name":"Winter Teams"}""")!;
+        Assert.Equal((21, 7, "Winter Teams"), (payloadRef.EventId, payloadRef.CalendarId, payloadRef.EventName));
     }
 
     [Fact]
