@@ -877,10 +877,10 @@ internal sealed class ScorerTeamsReader
                     last[match.TeamB] += match.VPForB;
                 }
             }
-            var ordered = teams.OrderByDescending(x => totals[x.Number]).ThenBy(x => x.Number).ToList();
+            var ordered = teams.OrderByDescending(x => Math.Round(totals[x.Number], 2)).ThenBy(x => x.Number).ToList();
             var ranks = new Dictionary<int, int>();
             for (var i = 0; i < ordered.Count; i++)
-                ranks[ordered[i].Number] = i > 0 && totals[ordered[i].Number] == totals[ordered[i - 1].Number]
+                ranks[ordered[i].Number] = i > 0 && Math.Round(totals[ordered[i].Number], 2) == Math.Round(totals[ordered[i - 1].Number], 2)
                     ? ranks[ordered[i - 1].Number] : i + 1;
             result.Add(new RoundData(roundNo, teams.OrderBy(t => t.Number).Select(team => new StandingData(
                 team.Number, ranks[team.Number], Math.Round(last[team.Number], 2),
