@@ -274,8 +274,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
     }
     /// <summary>
     /// async void because it is a menu event handler. CheckOnClick has already flipped Checked, so
-    /// the value sent is the new one. On failure the check mark stays flipped while saved state
-    /// keeps the old value.
+    /// the value sent is the new one. On failure the check mark is flipped back, matching the saved
+    /// state, which keeps the old value.
     /// </summary>
     private async void ToggleAutoUpdate(object? sender, EventArgs e)
     {
@@ -291,6 +291,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             }
             catch (Exception ex)
             {
+                item.Checked = !item.Checked;
                 Log("Auto-update failed: " + ex.Message);
             }
         }
