@@ -248,8 +248,7 @@ internal sealed class ConnectorWorker : BackgroundService
 
         // Complete only when no older-than-waterline session was left out; sessions skipped for
         // matching hashes do not count.
-        bool exhausted = remainingBeforeWaterline == 0;
-        return new { mode = "backfill", uploaded, skipped, pendingOlderThanWaterline = remainingBeforeWaterline, complete = exhausted };
+        return new { mode = "backfill", uploaded, skipped, pendingOlderThanWaterline = remainingBeforeWaterline, complete = remainingBeforeWaterline == 0 };
     }
 
     private async Task<object> RunIncrementalAsync(int lookbackDays, int limit, CancellationToken ct)
@@ -429,7 +428,6 @@ internal sealed class ConnectorWorker : BackgroundService
         if (DateTime.TryParse(_historyFromDate, out var d))
             return d.Date;
         // Fallback before the first check-in returns a floor: 12 months back.
-        var fallback = DateTime.UtcNow.Date.AddYears(-1);
-        return fallback;
+        return DateTime.UtcNow.Date.AddYears(-1);
     }
 }

@@ -201,9 +201,8 @@ FROM BoardScores WHERE EventID=@e AND CalendarID=@c AND Section=@s", conn))
                     NsMp = r.IsDBNull(5) ? null : Convert.ToDouble(r.GetValue(5)),
                     EwMp = r.IsDBNull(6) ? null : Convert.ToDouble(r.GetValue(6)),
                 };
-                var sp = tr;
                 // Only a repeat of the same board, N-S pair and E-W pair replaces an earlier row.
-                travByKey[(sp.BoardNumber, sp.NsPair, sp.EwPair)] = sp;
+                travByKey[(tr.BoardNumber, tr.NsPair, tr.EwPair)] = tr;
             }
         }
 
