@@ -346,8 +346,8 @@ internal sealed class ConnectorWorker : BackgroundService
             // Same limit and waterline accounting as the session backfill.
             if (uploaded >= limit)
             {
-                var sessionDate = source.Date?.Date;
-                if (sessionDate.HasValue && sessionDate.Value >= waterline) continue;
+                var eventDate = source.Date?.Date;
+                if (eventDate.HasValue && eventDate.Value >= waterline) continue;
                 remainingBeforeWaterline++;
                 continue;
             }

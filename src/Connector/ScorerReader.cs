@@ -121,8 +121,8 @@ ORDER BY c.CalDate {dir}, c.EventID {dir}, c.CalendarID {dir}, pd.Section {dir}"
         if (!int.TryParse(parts[4], out int calendarId)) return null;
         DateTime? date = null;
         if (DateTime.TryParse(parts[2], out DateTime d)) date = d;
-        string name = parts.Length > 5 ? string.Join("~", parts.Skip(5)) : "";
-        return new SessionRef(eventId, calendarId, name, date, "");
+        string section = parts.Length > 5 ? string.Join("~", parts.Skip(5)) : "";
+        return new SessionRef(eventId, calendarId, section, date, "");
     }
 
     /// Build one session's result package.
@@ -514,7 +514,7 @@ FROM PairXMLResult WHERE EventID=@e AND CalendarID=@c AND Section=@sid", conn);
             decimal d => (int)d,
             double d => (int)d,
             float f => (int)f,
-            string s2 => int.TryParse(s2, out int n) ? n : 0,
-            _ => int.TryParse(Convert.ToString(o), out int n2) ? n2 : 0,
+            string text => int.TryParse(text, out int n) ? n : 0,
+            _ => int.TryParse(Convert.ToString(o), out int n) ? n : 0,
         };
 }
