@@ -790,7 +790,7 @@ internal sealed class ScorerTeamsReader
                 {
                     seat = x.Seat,
                     strain = x.Strain,
-                    tricks = (int?)x.Tricks
+                    tricks = x.Tricks
                 }).ToList(),
             results = Results.Select(x => new
             {
@@ -952,12 +952,12 @@ internal sealed class ScorerTeamsReader
         {
             team_a_number = TeamA,
             team_b_number = TeamB,
-            vp_for_a = (double?)VPForA,
-            vp_for_b = (double?)VPForB,
-            imp_diff = (int?)IMPDiff,
+            vp_for_a = VPForA,
+            vp_for_b = VPForB,
+            imp_diff = IMPDiff,
             source_round_start = SourceRoundStart,
             source_round_end = SourceRoundEnd,
-            source_table_number = (int?)SourceTableNumber,
+            source_table_number = SourceTableNumber,
             source_row_ids = SourceRowIDs,
             format = Format,
             source_match_key = SourceMatchKey,
@@ -1001,15 +1001,15 @@ internal sealed class ScorerTeamsReader
             vulnerability = _row.Vulnerability,
             ns_contract = _row.Bid1,
             ns_result = _row.Result1,
-            ns_score = _row.Score1 > 0 ? _row.Score1 : (int?)null,
-            ew_score = _row.Score1 < 0 ? -_row.Score1 : (int?)null,
+            ns_score = _row.Score1 > 0 ? _row.Score1 : null,
+            ew_score = _row.Score1 < 0 ? -_row.Score1 : null,
             ew_contract = _row.Bid2,
             ew_result = _row.Result2,
-            ns_imps = _row.Score2 > 0 ? _row.Score2 : (int?)null,
-            ew_imps = _row.Score2 < 0 ? -_row.Score2 : (int?)null,
+            ns_imps = _row.Score2 > 0 ? _row.Score2 : null,
+            ew_imps = _row.Score2 < 0 ? -_row.Score2 : null,
             ns_match_points = _row.TeamGain,
-            ns_imp_diff = _row.IMPGain > 0 ? _row.IMPGain : (int?)null,
-            ew_imp_diff = _row.IMPGain < 0 ? -_row.IMPGain : (int?)null,
+            ns_imp_diff = _row.IMPGain > 0 ? _row.IMPGain : null,
+            ew_imp_diff = _row.IMPGain < 0 ? -_row.IMPGain : null,
             raw_score_ref = _row.BoardDatum
         };
     }
