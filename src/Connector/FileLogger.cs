@@ -5,11 +5,11 @@ namespace CydaTra.Connector;
 /// <summary>Simple file logger writing one file per day.</summary>
 internal sealed class FileLoggerProvider : ILoggerProvider
 {
+    private readonly string _dir;
     /// <summary>
     /// Every logger made by this provider shares one lock, so writes from all categories to the
     /// same daily file are serialized.
     /// </summary>
-    private readonly string _dir;
     private readonly object _gate = new();
 
     public FileLoggerProvider(string dir) => _dir = dir;
